@@ -275,7 +275,7 @@ namespace torneTec.HostCoreServer.IOFunctionLibrary.SmartHilWheelspeedOut
             block.AddOrSetConfigParameter(Param.PulseWidthSpeed, 2.5E-5);
             block.AddOrSetConfigParameter(Param.PulseWidthData, 2.5E-5);
             block.AddOrSetConfigParameter(Param.StandstillDetectionSpeed, 0.15);
-            block.AddOrSetConfigParameter(Param.StandstillBehaviour, StandstillBehaviour.PitchSynchronousTransmission);
+            block.AddOrSetConfigParameter(Param.StandstillBehaviour, StandstillBehaviour.PitchSynchronousTransmission.ToString());
 
             // The cast yields null if the element is not an IPluginFunctionBlock, and
             // SetEquivalentCircuitInfo then throws NullReferenceException.

@@ -12,6 +12,10 @@ namespace torneTec.HostCoreServer.IOFunctionLibrary.SmartHilWheelspeedOut
         /// <summary>
         /// PitchSynchronousTransmission (Reset)
         /// </summary>
-        PitchSynchronousTransmission = 1
+        PitchSynchronousTransmission = 1,
+        /// <summary>
+        /// Quiescent (no pulses at standstill)
+        /// </summary>
+        Quiescent = 2
     }
 }
