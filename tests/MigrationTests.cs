@@ -34,6 +34,19 @@ namespace WheelspeedOut.Tests
         }
 
         [Fact]
+        public void MigrateFunctionBlock_LeavesIdsOfBlocksWhoseNamesHoldThisBlocksName()
+        {
+            project.GetNode("HwRessourceMapping").GetNode("Mapping2").GetElement("RequirementId").Value = "MyWheelspeedOut#1/Wheelspeed";
+            project.GetNode("MappedRequests").GetNode("Request2").GetElement("Id").Value = "Other#1/WheelspeedOut#1/Wheelspeed";
+
+            new TypePlugin().MigrateFunctionBlock(2, Block);
+
+            Assert.Equal(new[] { "WheelspeedOut#1/MultiOut/Wheelspeed", "MyWheelspeedOut#1/Wheelspeed" }, Values(project.GetNode("HwRessourceMapping"), "RequirementId"));
+            Assert.Equal(new[] { "WheelspeedOut#1/MultiOut/Wheelspeed", "Other#1/WheelspeedOut#1/Wheelspeed" }, Values(project.GetNode("MappedRequests"), "Id"));
+            Assert.Equal(new[] { "Wheelspeed (Flexible Out 1)", "Wheelspeed" }, Values(project.GetNode("MappedRequests"), "SignalName"));
+        }
+
+        [Fact]
         public void MigrateFunctionBlock_StartsFromTheVersionTheNodeHolds()
         {
             Block.GetElement("InternalVersion").Value = "1.0.1.0";

@@ -59,9 +59,9 @@ namespace torneTec.HostCoreServer.IOFunctionLibrary.SmartHilWheelspeedOut.Migrat
             {
                 ICoreSerializeElement requirementIdElement = mappingNode.GetElement("RequirementId");
 
-                // Matching on BlockName + "/" leaves out entries for other blocks and entries that
-                // only share a name prefix.
-                if (requirementIdElement.Value.ToString().Contains(BlockName + "/"))
+                // An Id that starts with BlockName + "/" is this block's; entries of other blocks,
+                // whose names may end with or hold this one, are left out.
+                if (requirementIdElement.Value.ToString().StartsWith(BlockName + "/"))
                 {
                     string newId = ModifyId(requirementIdElement, ChannelName);
                     requirementIdElement.Value = newId;
@@ -73,7 +73,7 @@ namespace torneTec.HostCoreServer.IOFunctionLibrary.SmartHilWheelspeedOut.Migrat
             {
                 ICoreSerializeElement requirementIdElement = mappedNode.GetElement("Id");
 
-                if (requirementIdElement.Value.ToString().Contains(BlockName + "/"))
+                if (requirementIdElement.Value.ToString().StartsWith(BlockName + "/"))
                 {
                     string newId = ModifyId(requirementIdElement, ChannelName);
                     requirementIdElement.Value = newId;
